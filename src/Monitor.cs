@@ -53,7 +53,12 @@ namespace NetworkSpeedMoniter {
         #region 开始监听
 
         public void Run() {
-            socket.BeginReceive(receive_buf_bytes, 0, len_receive_buf, SocketFlags.None, CallReceive, this);
+            try {
+                socket.BeginReceive(receive_buf_bytes, 0, len_receive_buf, SocketFlags.None, CallReceive, this);
+            }
+            catch (ObjectDisposedException) {
+                //回调处理数据包时套接字已被Shutdown关闭
+            }
         }
 
         #endregion 开始监听
