@@ -11,11 +11,10 @@ namespace NetworkSpeedMoniter {
             string hostName = Dns.GetHostName();
             foreach (IPAddress address in Dns.GetHostAddresses(hostName)) {
                 if (address.AddressFamily == AddressFamily.InterNetwork) {
-                    hosts.Add(new HostInfo(hostName, address.ToString()));
+                    HostInfo host = new HostInfo(hostName, address.ToString());
+                    hosts.Add(host);
+                    Console.WriteLine(host.hostName + " " + host.hostIP);
                 }
-            }
-            foreach (HostInfo host in hosts) {
-                Console.WriteLine(host.hostName + " " + host.hostIP);
             }
             //要监听的IP
             string ip = args.Length > 0 ? args[0] : hosts[0].hostIP;
