@@ -41,10 +41,17 @@ namespace NetworkSpeedMoniter {
         public void CreateAndBindSocket(string IP) {
             if (!socketUsable) {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
+                try {
+                    socket.Blocking = false;
+                    socket.Bind(new IPEndPoint(IPAddress.Parse(IP), 0));
+                    SetSocketOption();
+                }
+                catch {
+                    //绑定或设置失败：关闭套接字，下次调用重新建立
+                    socket.Close();
+                    throw;
+                }
                 socketUsable = true;
-                socket.Blocking = false;
-                socket.Bind(new IPEndPoint(IPAddress.Parse(IP), 0));
-                SetSocketOption();
             }
         }
 
@@ -71,7 +78,11 @@ namespace NetworkSpeedMoniter {
                 //读取缓冲区能够读取的字节数为nReceived
                 nReceived = socket.EndReceive(ar);
             }
+            catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted) {
+                //暂时的套接字错误：丢弃此包，继续监听
+            }
             catch {
+                //套接字已被Shutdown关闭
                 return;
             }
             if(KeepRunning) {

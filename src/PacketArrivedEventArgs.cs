@@ -61,12 +61,18 @@ namespace NetworkSpeedMoniter {
             m_MessageLength = m_PackageLength - m_IPHeaderLength;
             //MessageContent
             m_MessageContent = strPackage.Substring(m_IPHeaderLength * 3);
-            //TCPHeaderLength
-            try {
-                m_TCPHeaderLength = Convert.ToInt32(m_MessageContent.Substring(36 , 1), 16) * 4;
-                m_TCPHeaderContent = m_MessageContent.Substring(0 , m_TCPHeaderLength * 3 - 1);
+            //只有TCP和UDP有端口
+            if(m_Protocol != "TCP" && m_Protocol != "UDP") {
+                return;
             }
-            catch {
+            //TCPHeaderLength
+            if(m_Protocol == "TCP") {
+                try {
+                    m_TCPHeaderLength = Convert.ToInt32(m_MessageContent.Substring(36 , 1), 16) * 4;
+                    m_TCPHeaderContent = m_MessageContent.Substring(0 , m_TCPHeaderLength * 3 - 1);
+                }
+                catch {
+                }
             }
             //OriginationPort
             var originationStr1 = Convert.ToUInt32(m_MessageContent.Substring(0 , 2) , 16) * 16u * 16u + Convert.ToUInt32(m_MessageContent.Substring(3 , 2) , 16);
