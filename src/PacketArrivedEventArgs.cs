@@ -75,11 +75,11 @@ namespace NetworkSpeedMoniter {
                 }
             }
             //OriginationPort
-            var originationStr1 = Convert.ToUInt32(m_MessageContent.Substring(0 , 2) , 16) * 16u * 16u + Convert.ToUInt32(m_MessageContent.Substring(3 , 2) , 16);
-            m_OriginationPort = originationStr1.ToString();
+            var originationPort = Convert.ToUInt32(m_MessageContent.Substring(0 , 2) , 16) * 16u * 16u + Convert.ToUInt32(m_MessageContent.Substring(3 , 2) , 16);
+            m_OriginationPort = originationPort.ToString();
             //DestinationPort
-            var originationStr2 = Convert.ToUInt32(m_MessageContent.Substring(6 , 2), 16) * 16u * 16u + Convert.ToUInt32(m_MessageContent.Substring(9 , 2), 16);
-            m_DestinationPort = originationStr2.ToString();
+            var destinationPort = Convert.ToUInt32(m_MessageContent.Substring(6 , 2), 16) * 16u * 16u + Convert.ToUInt32(m_MessageContent.Substring(9 , 2), 16);
+            m_DestinationPort = destinationPort.ToString();
         }
 
         //解析发送地址与接收地址
