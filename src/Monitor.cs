@@ -99,8 +99,8 @@ namespace NetworkSpeedMoniter {
         #region 设置套接字属性
 
         private void SetSocketOption() {
-            //设置该原始套接字为接受所有包。
-            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AcceptConnection, 1);
+            //设置该原始套接字收发的数据包含IP报头
+            socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.HeaderIncluded, 1);
             //启动接受包操作
             byte[] dwIn = new byte[] { 1, 0, 0, 0 };
             byte[] dwOut = new byte[] { 0, 0, 0, 0 };
